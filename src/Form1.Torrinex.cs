@@ -62,6 +62,137 @@ namespace BCReport
        221, 221, 221, 221, 220, 220, 220, 219, 219, 219, 218, 218, 218, 217, 217, 217, 216, 216, 216, 215, 215, 214, 214,   
        213, 213, 212, 212, 211, 211, 210, 209, 209, 208, 207, 206, 205, 204, 203, 202, 201, 200, -1, -1, -1, -1, -1 };
         const int NUMBER_OF_RECORDS_TO_DOWNLOAD = 93;
+        const int DDRREC_FLAGS_TIMELIMITEXCEEDED = 5;
+        const int DDR_MAX_RECORDS_SAFETY = 1690;
+        const int STRDATALIMIT = 23;                    // 360 records at 16 per "D" reply
+        static string discoveryReplyStrBC6000 = sCDorvorixBC6000ModelName + " V";
+        static string discoveryReplyStrBC7000 = sCDorvorixBC7000ModelName + " V";
+        static string discoveryReplyStrBC8000 = sCDorvorixBC8000ModelName + " V";
+        static double picADvoltsPerCount = 0.1;
+
+        Misc misc = new Misc();
+        Crc32 crc32 = new Crc32();
+
+        // state shared by the button handlers and the two background workers
+        int chainState = 0;
+        int stateMachine000 = 0;
+        bool cancel_flag = false;
+        bool button1Discover_Click_busy = false;
+        bool startDiscoverLIN2412U = false;
+        int startDiscoverResult = 0;
+        bool startGetRecords = false;
+        int startGetRecordsResult = 0;
+        bool startMarkRecordPrinted = false;
+        int markRecordPrintedResult = 0;
+        bool startSetDateTime = false;
+        int startSetDateTimeResult = 0;
+        bool startGetDateTime = false;
+        int startGetDateTimeResult = 0;
+        bool startSetSerialNumber = false;
+        int startSetSerialNumberResult = 0;
+        bool startSetSeikoCal = false;
+        int startSetSeikoCalResult = 0;
+        bool startGetSeikoCal = false;
+        int startGetSeikoCalResult = 0;
+        bool startGetNumberDataLogRecs = false;
+        int startGetNumberDataLogRecsResult = 0;
+        bool startGetExtendedDischargerParams = false;
+        int startGetExtendedDischargerParamsResult = 0;
+        bool startGetDDRdata = false;
+        int startGetDDRdataResult = 0;
+
+        // serial receive
+        string serialRxstring = String.Empty;
+        bool serialBellTrig = false;
+        int serialBellTrigCtr = 0;
+        int serialErrorCtr = 0;
+        int prevSerialRxStringLength = 0;
+        string selectedComport = String.Empty;
+
+        // analyzer and its discovery reply
+        string modelNumber = String.Empty;
+        string sunit_cookie = String.Empty;
+        string sunit_modelAndVersion = String.Empty;
+        string sunit_ModelOnly = String.Empty;
+        string sunit_VerPart1 = String.Empty;
+        string sunit_VerPart2 = String.Empty;
+        string sunit_UnitMode = String.Empty;
+        string sunit_UnitOptions = String.Empty;
+        bool unit_isBusyTesting = false;
+        byte extraOptions1 = 0;
+
+        // analyzer replies and commands
+        string sgetDateTime = String.Empty;
+        string sSetSerialNumber = String.Empty;
+        string sseikoCal = String.Empty;
+        string sgseikoCal = String.Empty;
+        string sgetNumberDataLogRecs = String.Empty;
+        string sgextendedDischargeParams = String.Empty;
+
+        // test record and voltage log
+        string[] data_records = new string[1];
+        string sunit_data_record = String.Empty;
+        string sunit_datafilename = String.Empty;
+        string sunit_voltDataRecCount = String.Empty;
+        string[] strdataArray = new string[STRDATALIMIT];
+        int strdataIndx1 = 0;
+        int[] voltageDataPoints = new int[STRDATALIMIT * 16];
+        int voltageRecordsRetrieved = 0;
+        string sgiantDataRecord = String.Empty;
+        string sbatterySN = String.Empty;
+        string sbatteryModel = String.Empty;
+        bool fileMayHaveBeenTampered = false;
+        string sfileMayHaveBeenTampered = String.Empty;
+
+        // fields of the test record
+        string str_unit_SN = String.Empty;
+        string str_unit_testyear = String.Empty;
+        string str_unit_testmonth = String.Empty;
+        string str_sunit_testdate_us = String.Empty;
+        string str_sunit_testdate_dt = String.Empty;
+        string str_unit_testhour = String.Empty;
+        string str_unit_testmin = String.Empty;
+        string str_rectype = String.Empty;
+        string sunit_testdate_us = String.Empty;
+        string sunit_testdate_dt = String.Empty;
+        string sunit_testtime = String.Empty;
+        int operatorMode = 0;
+        int unit_testvolt = 0;
+        int unit_testamps = 0;
+        double ampsResolution = 0.1;
+        int unit_C1percent = 0;
+        double unit_EPV = 0;
+        int unit_tenthsMins = -1;
+        int unit_flags = 0;
+        bool unit_C1_80percent = false;
+        bool unit_C1_85percent = false;
+        int C1_percentPassValue = 800;
+        int dataloggerMultiplier = 1;
+
+        // extended discharge parameters
+        string extendedDischargeVerString = String.Empty;
+        double dischrg_MinHrs = 0;
+        bool userEntereddatalog_dischrg_mode_hrs = false;
+
+        // DDR download
+        string sgextDDRParams = String.Empty;
+        int ddrVerCode = 0;
+        int ddrLogRecIndex = 0;
+        int ddrRecSize = 0;
+        int ddrBaseEEPROMeeAddr = 0;
+        int ddrDataTotalEEPROMbytes = 0;
+        int ddrDataBytesPerBlock = 0;
+        int ddrAsciiTotalCharsIncludingPreAndPost = 0;
+        string ddr_raw_data = String.Empty;
+        string ddr_raw_time = String.Empty;
+        string ddr_start_time = String.Empty;
+        string ddr_end_time = String.Empty;
+        string ddrcsvFileName = String.Empty;
+        int ddrRecordsRead = 0;
+        int[] ddrFlagByte = new int[DDR_MAX_RECORDS_SAFETY];
+        int[] ddrTimeStamp = new int[DDR_MAX_RECORDS_SAFETY];
+        double[] ddrVolts = new double[DDR_MAX_RECORDS_SAFETY];
+        double[] ddrAmps = new double[DDR_MAX_RECORDS_SAFETY];
 
 
         /// Update delegates.
@@ -80,6 +211,176 @@ namespace BCReport
         private delegate void Updatebutton1DiscoverEnableCallback();
         private delegate void UpdateTestDataFieldsCallBack(string xtext);
         private delegate void UpdateDebugScreenCallback(string text);
+
+        private void UpdateProgress1(int xvalue)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateProgress1CallBack(UpdateProgress1), new object[] { xvalue });
+            }
+            else
+            {
+                progressBar1.Value = xvalue;
+                toolStripProgressBar1.Value = xvalue;
+            }
+        }
+
+        private void Updatelabel1(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Updatelabel1Callback(Updatelabel1), new object[] { xtext });
+            }
+            else
+            {
+                label1.Text = xtext;
+                toolStripStatusLabel1.Text = xtext;
+            }
+        }
+
+        private void Updatelabel6(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Updatelabel6Callback(Updatelabel6), new object[] { xtext });
+            }
+            else
+            {
+                misc.RemoveAll_CRLFBELL(ref xtext);
+                label6.Text = xtext;
+                label12.Text = xtext;
+            }
+        }
+
+        private void Updatelabel7BellTrigCtr(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Updatelabel7BellTrigCtrCallBack(Updatelabel7BellTrigCtr), new object[] { xtext });
+            }
+            else
+            {
+                label7.Text = xtext;
+            }
+        }
+
+        private void Updatelabel8SerialError(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Updatelabel8SerialErrorCtrCallBack(Updatelabel8SerialError), new object[] { xtext });
+            }
+            else
+            {
+                label8.Text = xtext;
+            }
+        }
+
+        // xtext is the discovery reply: "<any>,<model> V<x.yy>-<nn>,<mode>,<options>"
+        private void UpdateModelImage(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateModelImageCallBack(UpdateModelImage), new object[] { xtext });
+            }
+            else
+            {
+                string reply = xtext;
+                string modelAndVersion = String.Empty;
+                misc.RemoveAll_CRLFBELL(ref reply);
+                misc.ExtractNextArg(ref reply, ref modelAndVersion);
+                misc.ExtractNextArg(ref reply, ref modelAndVersion);
+
+                pnlBC6000.Visible = xtext.Contains(discoveryReplyStrBC6000);
+                pnlBC7000.Visible = xtext.Contains(discoveryReplyStrBC7000);
+                pnlBC8000.Visible = xtext.Contains(discoveryReplyStrBC8000);
+                lblUnitVer.Text = modelAndVersion;
+                lbl2UnitVer.Text = modelAndVersion;
+            }
+        }
+
+        private void UpdatelistBoxRecords(string text)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdatelistBoxRecordsCallBack(UpdatelistBoxRecords), new object[] { text });
+            }
+            else if (text == "clearListBox")
+            {
+                listBoxRecords.Items.Clear();
+            }
+            else
+            {
+                listBoxRecords.Items.Add(text);
+            }
+        }
+
+        private void UpdatelistBox2(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdatelistBox2CallBack(UpdatelistBox2), new object[] { xtext });
+            }
+            else if (xtext == "clearListBox")
+            {
+                listBox2.Items.Clear();
+            }
+            else
+            {
+                listBox2.Items.Add(xtext);
+            }
+        }
+
+        private void UpdateButtonEnables(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateButtonEnablesCallBack(UpdateButtonEnables), new object[] { xtext });
+            }
+            else if (xtext == "enablePrint")
+            {
+                btnPrintReport.Enabled = true;
+            }
+        }
+
+        private void Updatebutton1DiscoverEnable()
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Updatebutton1DiscoverEnableCallback(Updatebutton1DiscoverEnable));
+            }
+            else
+            {
+                button1Discover.Enabled = true;
+                button1Discover_Click_busy = false;
+            }
+        }
+
+        // xtext is the summary that ParseDataRecord made of the test record
+        private void UpdateTestDataFields(string xtext)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateTestDataFieldsCallBack(UpdateTestDataFields), new object[] { xtext });
+            }
+            else
+            {
+                label2.Text = xtext;
+                label16.Text = str_unit_SN;
+            }
+        }
+
+        private void UpdateDebugScreen(string text)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateDebugScreenCallback(UpdateDebugScreen), new object[] { text });
+            }
+            else
+            {
+                label9.Text = text;
+            }
+        }
     }
 
     // **********************************************

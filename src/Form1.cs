@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Media;
@@ -10,6 +13,56 @@ namespace BCReport
 {
     public partial class Form1 : Form
     {
+        public Form1()
+        {
+            InitializeComponent();
+
+            // Mono's SerialPort never raises DataReceived, so its input is polled here.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                new Thread(() =>
+                {
+                    while (!IsDisposed)
+                    {
+                        Thread.Sleep(5);
+                        try
+                        {
+                            if (serialPort1.IsOpen && serialPort1.BytesToRead > 0)
+                                serialPort1_DataReceived(serialPort1, null);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                }) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            listBox1.Items.AddRange(SerialPort.GetPortNames());
+
+            Directory.CreateDirectory(rootFolderName);
+            Directory.SetCurrentDirectory(rootFolderName);
+            Directory.CreateDirectory(_6000_dataFileFolder);
+            Directory.CreateDirectory(_7000_dataFileFolder);
+            Directory.CreateDirectory(_8000_dataFileFolder);
+            Directory.CreateDirectory(_8000_DDRdataFileFolder);
+
+            backgroundWorker_DiscoverLIN2412U.RunWorkerAsync();
+            backgroundWorkerChain.RunWorkerAsync();
+        }
+
+        private void Form1_Shown(object sender, EventArgs e)
+        {
+        }
+
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (serialPort1.IsOpen)
+                serialPort1.Close();
+        }
+
         void serialPort1_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             int strlen, i;
@@ -319,6 +372,184 @@ namespace BCReport
             Close();
         }
 
+        private void btnLoadFile_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.InitialDirectory = Path.Combine(Directory.GetCurrentDirectory(), dataFileFolder);
+            openFileDialog.Filter = "Test data files (*.tdf)|*.tdf";
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
+                return;
+
+            LoadAndParse_tdfFile_CreateCSVfile(openFileDialog.FileName);
+            btnPrintReport.Enabled = true;
+        }
+
+        private void textBoxBatterySN_TextChanged(object sender, EventArgs e)
+        {
+            if (textBoxBatterySN.Text == groupBox1.Text)
+            {
+                groupBox1.Visible = true;
+                panel1.Visible = true;
+                ClientSize = new Size(panel1.Right, Math.Max(groupBox1.Bottom, panel1.Bottom) + statusStrip1.Height);
+            }
+        }
+
+        private void textBoxBatterySN_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            if (e.KeyChar == (char)Keys.Enter)
+                btnLoadDataFrom_Click(sender, e);
+        }
+
+        private void textBoxPasswordSNchange_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            if (e.KeyChar == (char)Keys.Enter)
+                btnSetSN2_Click(sender, e);
+        }
+
+        private void textBoxBatterySN_MouseUp(object sender, MouseEventArgs e)
+        {
+            textBoxBatterySN.SelectAll();
+        }
+
+        void WriteConfigFile()
+        {
+            File.WriteAllText(configFileFolder, serialPort1.PortName + "\r\n" + sunit_modelAndVersion + "\r\n");
+        }
+
+        // The test record, the reply to "r0":
+        // <unit S/N, 6 characters>,<test date and time YYMMDDhhmm>,<record type>,<operator mode>,
+        // <test volts>,<test amps in tenths>,<amps resolution>,<C1 in tenths of a percent>,
+        // <EPV in hundredths of a volt>,<run time in tenths of minutes, -1 none>,
+        // <flags: 1 C1 passes at 80%, 2 C1 passes at 85%>,<datalogger multiplier>
+        bool ParseDataRecord(string xmodel, string xrecord, ref string xtext)
+        {
+            string[] field = xrecord.Split(',');
+            if (field.Length != 12 || field[0].Length != 6 || field[1].Length != 10)
+                return false;
+
+            try
+            {
+                str_unit_SN = field[0];
+                str_unit_testyear = field[1].Substring(0, 2);
+                str_unit_testmonth = field[1].Substring(2, 2);
+                str_sunit_testdate_us = field[1].Substring(4, 2);
+                str_unit_testhour = field[1].Substring(6, 2);
+                str_unit_testmin = field[1].Substring(8, 2);
+                sunit_testdate_dt = misc.Convert_yearmonthdateStringToDateTime(str_unit_testyear, str_unit_testmonth, str_sunit_testdate_us);
+                sunit_testtime = str_unit_testhour + ":" + str_unit_testmin;
+                str_rectype = field[2];
+                operatorMode = int.Parse(field[3]);
+                unit_testvolt = int.Parse(field[4]);
+                unit_testamps = int.Parse(field[5]);
+                ampsResolution = double.Parse(field[6], CultureInfo.InvariantCulture);
+                unit_C1percent = int.Parse(field[7]);
+                unit_EPV = int.Parse(field[8]) / 100.0;
+                unit_tenthsMins = int.Parse(field[9]);
+                unit_flags = int.Parse(field[10]);
+                dataloggerMultiplier = int.Parse(field[11]);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+
+            unit_C1_80percent = (unit_flags & 1) != 0;
+            unit_C1_85percent = (unit_flags & 2) != 0;
+            C1_percentPassValue = unit_C1_85percent ? 850 : 800;
+
+            xtext = xmodel + " S/N " + str_unit_SN + "  " + sunit_testdate_dt + " " + sunit_testtime + "  " +
+                unit_testvolt.ToString() + "V" + Convert_unit_testamps_toString() + "A  C1 " + (unit_C1percent / 10.0).ToString("0.0") + "%";
+            return true;
+        }
+
+        // Each "D" reply in strdataArray holds up to 16 samples of 4 ASCII hex characters, high byte first.
+        int Convert_strdataArrayTovoltageDataPoints(int xcount)
+        {
+            int count = 0;
+            int[] sample = new int[2];
+
+            for (int reply = 0; reply < strdataIndx1; reply++)
+            {
+                string s = strdataArray[reply];
+                misc.RemoveAll_CRLFBELL(ref s);
+                sgiantDataRecord += s + "\r\n\u0007";
+
+                for (int i = 0; i + 4 <= s.Length && count < xcount; i += 4)
+                {
+                    misc.ConvertAsciiHexToInts(s, ref sample, 2, i);
+                    voltageDataPoints[count++] = (sample[0] << 8) | sample[1];
+                }
+            }
+            return count;
+        }
+
+        // Reads the .tdf file that state 10500 writes and writes its samples beside it as .csv.
+        void LoadAndParse_tdfFile_CreateCSVfile(string xpath)
+        {
+            string content = File.ReadAllText(xpath);
+            string crc = String.Empty;
+            misc.ExtractNextArg(ref content, ref crc);
+            fileMayHaveBeenTampered = crc != crc32.ComputeChecksum(content).ToString();
+            sfileMayHaveBeenTampered = fileMayHaveBeenTampered ? "Warning: this data file may have been tampered with." : String.Empty;
+
+            string[] lines = content.Split(new string[] { "\r\n\u0007" }, StringSplitOptions.None);
+            string fileType = String.Empty;
+            string text = String.Empty;
+            sbatterySN = lines[0];
+            misc.ExtractNextArg(ref sbatterySN, ref fileType, "|");
+            if (fileType == sCDorvorixBC6000FileTypeA || fileType == sCDorvorixBC6000FileTypeB)
+                modelNumber = sCDorvorixBC6000ModelName;
+            if (fileType == sCDorvorixBC7000FileTypeB)
+                modelNumber = sCDorvorixBC7000ModelName;
+            if (fileType == sCDorvorixBC8000FileTypeB)
+                modelNumber = sCDorvorixBC8000ModelName;
+
+            sunit_data_record = lines[1];
+            ParseDataRecord(modelNumber, sunit_data_record, ref text);
+            sunit_voltDataRecCount = lines[2];
+
+            int line = 3;
+            for (strdataIndx1 = 0; !lines[line].StartsWith("e001,"); line++)
+            {
+                if (strdataIndx1 < STRDATALIMIT)
+                    strdataArray[strdataIndx1++] = lines[line];
+            }
+            sgiantDataRecord = String.Empty;
+            voltageRecordsRetrieved = Convert_strdataArrayTovoltageDataPoints(int.Parse(sunit_voltDataRecCount));
+
+            // e001: <version>,<datalogger multiplier>,<run time>,<1 when the run time is in hours>
+            string[] extended = lines[line].Substring("e001,".Length).Split(',');
+            extendedDischargeVerString = String.Empty;
+            dischrg_MinHrs = 0;
+            userEntereddatalog_dischrg_mode_hrs = false;
+            if (extended.Length == 4)
+            {
+                extendedDischargeVerString = extended[0];
+                dataloggerMultiplier = int.Parse(extended[1]);
+                dischrg_MinHrs = double.Parse(extended[2], CultureInfo.InvariantCulture);
+                userEntereddatalog_dischrg_mode_hrs = extended[3] == "1";
+            }
+            sunit_modelAndVersion = lines[line + 1].Substring("bcr001,".Length);
+            sbatteryModel = lines[line + 3].Substring("f001,batteryModel,".Length);
+            loadedFileName = xpath;
+
+            int secondsPerSample = misc.ExtendedDischargeMultiplierToSeconds(dataloggerMultiplier, extendedDischargeVerString);
+            StreamWriter csv = new StreamWriter(Path.ChangeExtension(xpath, ".csv"));
+            for (int i = 0; i < voltageRecordsRetrieved; i++)
+            {
+                csv.WriteLine(TimeSpan.FromSeconds(i * secondsPerSample).ToString() + "," +
+                    (voltageDataPoints[i] * picADvoltsPerCount).ToString("0.00", CultureInfo.InvariantCulture));
+            }
+            csv.Close();
+        }
+
+        // sunit_modelAndVersion is "<model> Vx.yy-nn", nn being the generation of the unit's USB data.
+        bool USB_Gen003_or_greater()
+        {
+            int generation;
+            return int.TryParse(sunit_modelAndVersion.Substring(sunit_modelAndVersion.LastIndexOf('-') + 1), out generation) && generation >= 3;
+        }
+
 
         #region BatchDDRdownload
 
@@ -500,6 +731,7 @@ namespace BCReport
                 }
             }
 
+            ddrRecordsRead = k;
             misc.RemoveAll_CRLFBELL(ref serialRxstring);
 
             ddr_raw_time = ddr_raw_time.Replace("$", "");
@@ -528,6 +760,45 @@ namespace BCReport
             ddrcsvFileName = _8000_DDRdataFileFolder + "\\" + ddrcsvFileName;
 
             return 0;
+        }
+
+        // "cbDDRreport.Visible": a BC-8000 was found. "get DDR": its DDR download starts.
+        // "parse DDR": the download is done and its records are written to the CSV file ddrcsvFileName.
+        private void UpdateDDRresults(string text)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new UpdateDDRresultsCallBack(UpdateDDRresults), new object[] { text });
+            }
+            else if (text == "cbDDRreport.Visible")
+            {
+                cbDDRreport.Visible = true;
+            }
+            else if (text == "get DDR")
+            {
+                textBox1.AppendText("Getting DDR data\r\n");
+            }
+            else if (text == "parse DDR")
+            {
+                if (Parse_DDR_hexascii() != 0)
+                {
+                    Updatelabel1("DDR data is not valid");
+                    return;
+                }
+
+                string csv = "Start," + ddr_start_time + "\r\n" + "End," + ddr_end_time + "\r\n" +
+                    "Battery S/N," + sbatterySN + "\r\n" + "Battery Model," + sbatteryModel + "\r\n" +
+                    "Flag,Time Stamp,Volts,Amps\r\n";
+                for (int k = 0; k < ddrRecordsRead; k++)
+                {
+                    csv += ddrFlagByte[k].ToString() + "," + ddrTimeStamp[k].ToString() + "," +
+                        ddrVolts[k].ToString("0.00", CultureInfo.InvariantCulture) + "," +
+                        ddrAmps[k].ToString("0.00", CultureInfo.InvariantCulture) + "\r\n";
+                }
+                File.WriteAllText(ddrcsvFileName, csv);
+                textBox1.AppendText("Written to " + ddrcsvFileName + "\r\n" + csv);
+                btnPrintReport.Enabled = true;
+            }
         }
 
         #endregion BatchDDRdownload

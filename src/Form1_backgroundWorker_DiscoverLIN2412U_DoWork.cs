@@ -287,13 +287,13 @@ namespace BCReport
 
                                 if (serialRxstring.Contains(discoveryReplyStrBC6000))
                                 { 
-                                    modelNumber = sCCofkoBC6000ModelName;
+                                    modelNumber = sCDorvorixBC6000ModelName;
                                     dataFileFolder = _6000_dataFileFolder;
                                     isBCmodelWandC = true;
                                 }
                                 if (serialRxstring.Contains(discoveryReplyStrBC7000))
                                 {
-                                    modelNumber = sCCofkoBC7000ModelName;
+                                    modelNumber = sCDorvorixBC7000ModelName;
                                     dataFileFolder = _7000_dataFileFolder;
                                     isBCmodelWandC = true;
                                     argstring = serialRxstring;
@@ -327,7 +327,7 @@ namespace BCReport
                                 }
                                 if (serialRxstring.Contains(discoveryReplyStrBC8000))
                                 {
-                                    modelNumber = sCCofkoBC8000ModelName;
+                                    modelNumber = sCDorvorixBC8000ModelName;
                                     dataFileFolder = _8000_dataFileFolder;
                                     isBCmodelWandC = false;
 
@@ -848,23 +848,23 @@ namespace BCReport
                         {
                             if (str_rectype == "00")    //old file type conversion
                             {
-                                sgiantDataRecord = sCCofkoBC6000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
+                                sgiantDataRecord = sCDorvorixBC6000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
                                     sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                             }
                             else    //current file type
                             {
-                                sgiantDataRecord = sCCofkoBC6000FileTypeA + "|" + sbatterySN + "\r\n\u0007" +
+                                sgiantDataRecord = sCDorvorixBC6000FileTypeA + "|" + sbatterySN + "\r\n\u0007" +
                                     sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                             }
                         }
                         if (modelNumber == "BC-7000")
                         {
-                            sgiantDataRecord = sCCofkoBC7000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
+                            sgiantDataRecord = sCDorvorixBC7000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
                                 sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                         }
                         if (modelNumber == "BC-8000") 
                         {
-                            sgiantDataRecord = sCCofkoBC8000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
+                            sgiantDataRecord = sCDorvorixBC8000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
                                 sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                         }
 
