@@ -535,14 +535,14 @@ namespace BCReport
                             else
                             {
                                 Updatelabel1("Error in response 2856");
-                                startGetDateTimeResult = -1;
+                                startSetDateTimeResult = -1;
                                 stateMachine000 = 5090;
                             }
                         }
                         else
                         {
                             Updatelabel1("No response 2863");
-                            startGetDateTimeResult = -1;
+                            startSetDateTimeResult = -1;
                             stateMachine000 = 5090;
                         }
                         break;
