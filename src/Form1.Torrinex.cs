@@ -365,7 +365,7 @@ namespace BCReport
             }
             else
             {
-                label2.Text = xtext;
+                listBox2.Items.Add(xtext);
                 label16.Text = str_unit_SN;
             }
         }

@@ -35,6 +35,20 @@ namespace BCReport
                         }
                     }
                 }) { IsBackground = true }.Start();
+
+                // Nor does Mono's PrintPreviewDialog print from its Print button (Buttons[0]), and its
+                // preview leaves the document on a preview controller.
+                foreach (Control control in printPreviewDialog1.Controls)
+                {
+                    if (control is ToolBar)
+                        ((ToolBar)control).ButtonClick += (sender, e) =>
+                        {
+                            if (e.Button != ((ToolBar)sender).Buttons[0])
+                                return;
+                            printDocument1.PrintController = new System.Drawing.Printing.StandardPrintController();
+                            printDocument1.Print();
+                        };
+                }
             }
         }
 
