@@ -117,12 +117,12 @@ namespace BCReport
                         UpdatelistBoxRecords("clearListBox");
                         stateMachine000 = 200;
                         i = listBox1.Items.Count;
-                        progress = (100 * commport_index) / i;
+                        progress = (i == 0) ? 0 : (100 * commport_index) / i;
                         UpdateProgress1(progress);
                         Updatelabel1("Searching for Analyzer");
                         break;
                     case 200:
-                        if (discoverAttempts < maxDiscoverAttempts)
+                        if (discoverAttempts < maxDiscoverAttempts && listBox1.Items.Count > 0)
                         {
                             discoverAttempts++;
                             stateMachine000 = 209;
@@ -649,9 +649,9 @@ namespace BCReport
                         stateMachine000 = 8010;
                         break;
                     case 8010:
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             SerialTxPaced("zparky" + sseikoCal + "\r");
                             stateMachine000 = 8020;
                         }
@@ -699,9 +699,9 @@ namespace BCReport
                         stateMachine000 = 9010;
                         break;
                     case 9010:
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             SerialTxPaced("Z\r");
                             stateMachine000 = 9020;
                         }
@@ -742,9 +742,9 @@ namespace BCReport
                         stateMachine000 = 10010;
                         break;
                     case 10010:
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             SerialTxPaced("d\r");
                             stateMachine000 = 10020;
                         }
@@ -761,7 +761,13 @@ namespace BCReport
                         {
                             misc.RemoveAll_CRLFBELL(ref serialRxstring);
                             sgetNumberDataLogRecs = serialRxstring;
-                            marker = int.Parse(sgetNumberDataLogRecs);
+                            if (!int.TryParse(sgetNumberDataLogRecs, out marker))
+                            {
+                                Updatelabel1("Data error 3190");
+                                startGetNumberDataLogRecsResult = -1;
+                                stateMachine000 = 10900;
+                                break;
+                            }
                             if(marker > 360)
                             {
                                 Updatelabel1("Too many records 3194");
@@ -798,9 +804,9 @@ namespace BCReport
                             break;
                         }
                         marker2--;
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             SerialTxPaced("D\r");
                             if (isBCmodelWandC)
                             {
@@ -900,9 +906,9 @@ namespace BCReport
                         stateMachine000 = 11010;
                         break;
                     case 11010:
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             SerialTxPaced("e\r");
                             stateMachine000 = 11020;
                         }
@@ -944,9 +950,9 @@ namespace BCReport
                         stateMachine000 = 12010;
                         break;
                     case 12010:
-                        InitSerialRx(false);
                         try
                         {
+                            InitSerialRx(false);
                             UpdateDDRresults("get DDR");
                             UpdatelistBox2("Sending Q?\\r");
                             SerialTxPaced("Q?" + "\r");
@@ -955,7 +961,7 @@ namespace BCReport
                         catch (Exception)
                         {
                             Updatelabel1("No response 3403");
-                            startGetExtendedDischargerParamsResult = -1;
+                            startGetDDRdataResult = -1;
                             stateMachine000 = 12990;
                         }
                         break;

@@ -18,7 +18,7 @@ CLOCK_FORMAT = "%m%d%y%H%M%S"   # the "tparkyMMDDYYhhmmss" that BCReport sends
 
 
 def load(path):
-    state = {"samples": [], "ddr": [], "ddr_after": "", "ddr_base": "256", "refuse_clock_set": "0"}
+    state = {"samples": [], "ddr": [], "ddr_after": "", "ddr_base": "256", "refuse_clock_set": "0", "count": ""}
     with open(path) as data:
         for line in data:
             key, _, value = line.split("#")[0].partition("=")
@@ -86,7 +86,7 @@ class Analyzer:
             return s["clock_calibration"]
         if command == "d":
             self.next_sample = 0
-            return str(len(s["samples"]))
+            return s["count"] or str(len(s["samples"]))
         if command == "D":
             block = s["samples"][self.next_sample:self.next_sample + 16]
             self.next_sample += len(block)

@@ -74,6 +74,13 @@ namespace BCReport.Tests
             WaitFor(() => Get<int>("startDiscoverResult") != 0 && Get<int>("stateMachine000") == 0);
         }
 
+        /// <summary>Stops the stand-in, as when the analyzer is unplugged.</summary>
+        public void StopStandIn()
+        {
+            standIn.Kill();
+            standIn.WaitForExit();
+        }
+
         /// <summary>Keeps the window's messages flowing until the condition holds; fails after the timeout.</summary>
         public static void WaitFor(Func<bool> condition, int seconds = 60, bool pump = true)
         {
@@ -126,8 +133,8 @@ namespace BCReport.Tests
             Directory.SetCurrentDirectory(previousDirectory);
             if (standIn != null)
             {
-                standIn.Kill();
-                standIn.WaitForExit();
+                if (!standIn.HasExited)
+                    StopStandIn();
                 File.Delete(Port);
             }
         }

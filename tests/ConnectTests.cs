@@ -37,6 +37,20 @@ namespace BCReport.Tests
         }
 
         [Fact]
+        public void WithNoSerialPortsConnectSaysTheAnalyzerIsNotFound()
+        {
+            using (var session = AnalyzerSession.WindowOnly())
+            {
+                session.Get<ListBox>("listBox1").Items.Clear();
+                session.Click("button3Discover_Click");
+
+                Assert.Equal("Can not find Analyzer", AnalyzerSession.CloseMessageBox());
+                AnalyzerSession.WaitFor(() => session.Get<int>("startDiscoverResult") != 0);
+                Assert.Equal(-1, session.Get<int>("startDiscoverResult"));
+            }
+        }
+
+        [Fact]
         public void AnAnalyzerBusyTestingIsLeftAlone()
         {
             using (var session = AnalyzerSession.WithStandIn("mode=t"))

@@ -52,6 +52,23 @@ namespace BCReport.Tests
         }
 
         [Fact]
+        public void AGarbledRecordCountEndsTheLoadAndTheAnalyzerStillAnswers()
+        {
+            using (var session = AnalyzerSession.WithStandIn("count=1?"))
+            {
+                session.Connect();
+                session.Get<TextBox>("textBoxBatterySN").Text = "B12345";
+                session.Click("btnLoadDataFrom_Click");
+                AnalyzerSession.WaitFor(() => session.Status == "Data error 3190");
+                AnalyzerSession.WaitFor(() => session.Get<int>("chainState") == 0, 5);
+                Assert.False(session.Get<Button>("btnPrintReport").Enabled);
+
+                session.Click("btnGetDateTime_Click");
+                AnalyzerSession.WaitFor(() => session.Status == "Success", 10);
+            }
+        }
+
+        [Fact]
         public void AChangedDigitInADataFileSetsTheTamperWarning()
         {
             using (var session = AnalyzerSession.WindowOnly())
