@@ -136,10 +136,9 @@ namespace BCReport
                 if (prevSerialRxStringLength != serialRxstring.Length)
                 {
                     prevSerialRxStringLength = serialRxstring.Length;
+                    f0 = 0;	//reset timer
                     if (xupdateProgBar)
                     {
-                        f0 = 0;	//reset timer
-
                         int data_percentage = (int)(((double)serialRxstring.Length / (double)ddrDataTotalEEPROMbytes) * 50);
                         if (data_percentage > 100)
                             data_percentage = 100;
@@ -231,7 +230,8 @@ namespace BCReport
         {
             //  0.999805 to 1.000192 seonds
 
-            double sp = Convert.ToDouble(textBoxSeikoPeriod.Text);
+            double sp;
+            double.TryParse(textBoxSeikoPeriod.Text, out sp);   // not a number: 0, so out of range below
             int spp = 0;
             if (sp < 0.999805 || sp > 1.000192)
             {

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -46,6 +48,42 @@ namespace BCReport.Tests
             {
                 Assert.Equal("No Data", session.Status);
                 Assert.False(File.Exists(Path.Combine(session.DataFolder, CsvName)));
+            }
+        }
+
+        [Fact]
+        public void ADDRQueryThatCannotBeSentReportsItsFailure()
+        {
+            using (var session = AnalyzerSession.WithStandIn())
+            {
+                session.Connect();
+                session.StopStandIn();
+                session.Click("btnDDR_Rquestion_Click");
+
+                AnalyzerSession.WaitFor(() => session.Status == "No response 3403");
+                Assert.Equal(-1, session.Get<int>("startGetDDRdataResult"));
+            }
+        }
+
+        [Fact]
+        public void TheDDRReplyWaitLastsUntilNoMoreBytesArrive()
+        {
+            using (var session = AnalyzerSession.WindowOnly())
+            {
+                var sender = new Thread(() =>
+                {
+                    for (int i = 0; i < 4; i++)
+                    {
+                        Thread.Sleep(400);
+                        session.Set("serialRxstring", session.Get<string>("serialRxstring") + "00");
+                    }
+                });
+                var watch = Stopwatch.StartNew();
+                sender.Start();
+                session.Call("WaitFor_serialLengthNotChangingTrig", 100, false);
+
+                Assert.True(watch.Elapsed.TotalSeconds > 2.5, watch.Elapsed.ToString());
+                Assert.Equal("00000000", session.Get<string>("serialRxstring"));
             }
         }
 

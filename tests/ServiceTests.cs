@@ -100,5 +100,16 @@ namespace BCReport.Tests
                 Assert.Equal("5F", session.Get<Label>("label6").Text);
             }
         }
+
+        [Fact]
+        public void SetClockCalibrationWithNoPeriodAsksForOneInRange()
+        {
+            using (var session = AnalyzerSession.WindowOnly())
+            {
+                session.Get<TextBox>("txtBoxMeasuredPeriod").Text = "";
+                Assert.Equal("Input must be between 0.999805 to 1.000192 seconds.  Check your measurement setup",
+                    AnalyzerSession.MessageOf(() => session.Click("btnSetClockCalibration_Click")));
+            }
+        }
     }
 }
