@@ -99,6 +99,7 @@ namespace BCReport {
 
                         if ((extraOptions1 & 1) != 0)
                         {
+                            startGetExtendedDischargerParamsResult = 0;
                             startGetExtendedDischargerParams = true;
                             chainState = 126;
                         }
@@ -154,14 +155,15 @@ namespace BCReport {
                         break;
 
 
-                    // Clock-only chain. Both branches move to 2010, which waits on the discovery
-                    // result and starts the clock set once discovery reports success.
+                    // Clock-only chain. With the port already open the clock set starts here and
+                    // 2020 waits on it. Otherwise 2010 waits on the discovery result and starts
+                    // the clock set once discovery reports success.
                     case   2000:
                         if (serialPort1.IsOpen)
                         {
                             startSetDateTimeResult = 0;
                             startSetDateTime = true;
-                            chainState = 2010;
+                            chainState = 2020;
                         }
                         else
                         {
