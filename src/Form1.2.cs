@@ -883,6 +883,10 @@ namespace BCReport {
 
             printPoint = new Point(x625Point.Left + 10, x625Point.Top + 10);
             e.Graphics.DrawString("Comments:", printFont_Med, Brushes.Black, printPoint);
+
+            foreach (IDisposable drawingTool in new IDisposable[] { printFont_Med, printFont_Med2, printFont_Sm, printFont_Med_3_chars,
+                printFont_LrgTitle, printFont_MostSm, pen1, pen2, x50Pen, x150Pen, pen150, pzeropoint, pzeropoint2, axes, grid, x625Pen335 })
+                drawingTool.Dispose();
         }
 
         private void timer1_Tick(object sender, EventArgs e) {

@@ -1035,6 +1035,9 @@ namespace BCReport
             Point pt14 = new Point(rectangleD.Left + 10, rectangleD.Top + 10 + ((printFont1.Height + 5) * 6));
             e.Graphics.DrawString("Note: Reports option only on USB equipped analyzers.", printFont2, Brushes.Black, pt14);
 
+            foreach (IDisposable drawingTool in new IDisposable[] { printFont, printFont1, printFont1b, printFont2, printFont3,
+                pen, pena, penA, penB, penC, penCY, penCY1, penD, drawFormat1 })
+                drawingTool.Dispose();
 		} // end printDocument1_PrintPage
 	} // end public class PrintReport
 }
