@@ -299,7 +299,7 @@ namespace BCReport {
         /// </summary>
         private void printDocument1_PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs e) {
             string str;
-            double yscaler, dd, yscalerFs;
+            double yscaler, maxVolts, yscalerFs;
 
             Font printFont_Med = new Font("Lucida Console", 12, GraphicsUnit.Point);
             Font printFont_Med2 = new Font("Lucida Console", 12, FontStyle.Bold, GraphicsUnit.Point);
@@ -313,12 +313,11 @@ namespace BCReport {
 
             double getval, valmin, ffvalmax, volt_topnum;
             // The Y axis gets nDiv labelled ticks and is therefore split into ivolt_range = nDiv -
-            // 1 divisions. The same constant also shifts the X tick labels further down.
-            int nDiv = DDRREC_FLAGS_TIMELIMITEXCEEDED;
-            int ivolt_range = (int)(nDiv) - 1;
-            int voltral = 0;
+            // 1 divisions.
+            int nDiv = 5;
+            int ivolt_range = nDiv - 1;
+            int sampleIndex = 0;
 
-            marginBounds = e.MarginBounds;
             // margin box
             Rectangle rectArea = new Rectangle(
                                     marginBounds.Left,
@@ -361,8 +360,7 @@ namespace BCReport {
 
             // The report date is today's date in the machine's short date format. The test date is
             // printed separately from sunit_testdate_dt.
-            DateTime dateReportString_local = DateTime.Now;
-            string dateReport_local = dateReportString_local.ToShortDateString();
+            string dateReport_local = DateTime.Now.ToShortDateString();
             printPoint = new Point(rectArea.Left + 400, rectArea.Top + 8);
             e.Graphics.DrawString("Report Date: " + dateReport_local, printFont_Med, Brushes.Black, printPoint);
 
@@ -372,21 +370,20 @@ namespace BCReport {
                 e.Graphics.DrawString(sfileMayHaveBeenTampered, printFont_Med_3_chars, Brushes.Black, topLotsLeft);
             }
 
-            marginBounds = e.MarginBounds;
-            var x50Point =  new Rectangle(marginBounds.Left,
+            var detailsBox =  new Rectangle(marginBounds.Left,
                                          marginBounds.Top,
                                          marginBounds.Width,
                                          150                   // big enough for all description items
                                        );
-            Point x50PointA = new Point(x50Point.Left, x50Point.Top);
-            Point x50PointB = new Point(x50Point.Right, x50Point.Top);
-            Point x50PointC = new Point(x50Point.Left, x50Point.Bottom);
-            Point x50PointD = new Point(x50Point.Right, x50Point.Bottom);
-            Pen x50Pen = new Pen(System.Drawing.Color.Black, 1);
-            e.Graphics.DrawLine(x50Pen, x50PointA, x50PointB);
-            e.Graphics.DrawLine(x50Pen, x50PointC, x50PointD);
-            e.Graphics.DrawLine(x50Pen, x50PointA, x50PointC);
-            e.Graphics.DrawLine(x50Pen, x50PointB, x50PointD);
+            Point detailsA = new Point(detailsBox.Left, detailsBox.Top);
+            Point detailsB = new Point(detailsBox.Right, detailsBox.Top);
+            Point detailsC = new Point(detailsBox.Left, detailsBox.Bottom);
+            Point detailsD = new Point(detailsBox.Right, detailsBox.Bottom);
+            Pen detailsPen = new Pen(System.Drawing.Color.Black, 1);
+            e.Graphics.DrawLine(detailsPen, detailsA, detailsB);
+            e.Graphics.DrawLine(detailsPen, detailsC, detailsD);
+            e.Graphics.DrawLine(detailsPen, detailsA, detailsC);
+            e.Graphics.DrawLine(detailsPen, detailsB, detailsD);
 
             // Any mode other than OPERMODE_DISCHARGE is labelled a capacity test.
             if (operatorMode == OPERMODE_DISCHARGE) {
@@ -396,38 +393,36 @@ namespace BCReport {
                 str = "CAPACITY";
             }
 
-            printPoint = new Point(x50Point.Left + 10, x50Point.Top + 10);
+            printPoint = new Point(detailsBox.Left + 10, detailsBox.Top + 10);
             e.Graphics.DrawString("Battery " + str + " Test", printFont_Med, Brushes.Black, printPoint);
 
             // Rows are spaced in multiples of the bold font's height: rows 0, 2, 4 and 6.
-            printPoint = new Point(x50Point.Left + 10, x50Point.Top + 10 + printFont_Med2.Height*2);
+            printPoint = new Point(detailsBox.Left + 10, detailsBox.Top + 10 + printFont_Med2.Height*2);
             e.Graphics.DrawString("Battery Model: " + sbatteryModel, printFont_Med, Brushes.Black, printPoint);
 
-            printPoint = new Point(x50Point.Left + 10, x50Point.Top + 10 + printFont_Med2.Height*4 );
+            printPoint = new Point(detailsBox.Left + 10, detailsBox.Top + 10 + printFont_Med2.Height*4 );
             e.Graphics.DrawString("Battery S/N:   " + sbatterySN, printFont_Med, Brushes.Black, printPoint);
 
-            printPoint = new Point(x50Point.Left + 10, x50Point.Top + 10 + printFont_Med2.Height * 6);
+            printPoint = new Point(detailsBox.Left + 10, detailsBox.Top + 10 + printFont_Med2.Height * 6);
             e.Graphics.DrawString("Performed by:__________________________________", printFont_Med, Brushes.Black, printPoint);
 
-            printPoint = new Point(x50Point.Left + 420, x50Point.Top + 10);
+            printPoint = new Point(detailsBox.Left + 420, detailsBox.Top + 10);
             e.Graphics.DrawString("Test Date: " + sunit_testdate_dt, printFont_Med, Brushes.Black, printPoint);
 
-            printPoint = new Point(x50Point.Left + 420, x50Point.Top + 10 + printFont_Med.Height);
+            printPoint = new Point(detailsBox.Left + 420, detailsBox.Top + 10 + printFont_Med.Height);
             e.Graphics.DrawString("Test Time: " + sunit_testtime, printFont_Med, Brushes.Black, printPoint);
 
-            marginBounds = e.MarginBounds;
             // The two footer lines take their Y from this rectangle's Height (margin height plus
             // 100), not from its Top.
-            var x160Point = new Rectangle(marginBounds.Left,
+            var footerBox = new Rectangle(marginBounds.Left,
                                          marginBounds.Height + 70,
                                          marginBounds.Width,
                                          marginBounds.Height + 100
                                        );
 
-            Font printFont_Sm_as_Med = printFont_MostSm;
-            printPoint = new Point(x160Point.Left, x160Point.Height + printFont_Sm_as_Med.Height/2);
+            printPoint = new Point(footerBox.Left, footerBox.Height + printFont_MostSm.Height/2);
             str = this.Text.Replace(" Version", "") + ", " + sunit_modelAndVersion;
-            e.Graphics.DrawString(str, printFont_Sm_as_Med, Brushes.Black, printPoint);
+            e.Graphics.DrawString(str, printFont_MostSm, Brushes.Black, printPoint);
 
             // The empty name is replaced in the field itself, so later prints also show "USB
             // data".
@@ -435,27 +430,26 @@ namespace BCReport {
             {
                 loadedFileName = "USB data";
             }
-            printPoint = new Point(x160Point.Left, x160Point.Height + printFont_Sm_as_Med.Height +printFont_Sm_as_Med.Height / 2);
-            e.Graphics.DrawString(loadedFileName, printFont_Sm_as_Med, Brushes.Black, printPoint);
+            printPoint = new Point(footerBox.Left, footerBox.Height + printFont_MostSm.Height +printFont_MostSm.Height / 2);
+            e.Graphics.DrawString(loadedFileName, printFont_MostSm, Brushes.Black, printPoint);
 
-            marginBounds = e.MarginBounds;
-            var x150Point = new Rectangle(marginBounds.Left,
+            var settingsBox = new Rectangle(marginBounds.Left,
                                          marginBounds.Top + 150,
                                          marginBounds.Width,
                                          125                   // big enough for all description items
                                        );
 
-            Point x150PointA = new Point(x150Point.Left, x150Point.Top);
-            Point x150PointB = new Point(x150Point.Right, x150Point.Top);
-            Point x150PointC = new Point(x150Point.Left, x150Point.Bottom);
-            Point x150PointD = new Point(x150Point.Right, x150Point.Bottom);
-            Pen x150Pen = new Pen(System.Drawing.Color.Black, 1);
-            e.Graphics.DrawLine(x150Pen, x150PointA, x150PointB);
-            e.Graphics.DrawLine(x150Pen, x150PointC, x150PointD);
-            e.Graphics.DrawLine(x150Pen, x150PointA, x150PointC);
-            e.Graphics.DrawLine(x150Pen, x150PointB, x150PointD);
+            Point settingsA = new Point(settingsBox.Left, settingsBox.Top);
+            Point settingsB = new Point(settingsBox.Right, settingsBox.Top);
+            Point settingsC = new Point(settingsBox.Left, settingsBox.Bottom);
+            Point settingsD = new Point(settingsBox.Right, settingsBox.Bottom);
+            Pen settingsPen = new Pen(System.Drawing.Color.Black, 1);
+            e.Graphics.DrawLine(settingsPen, settingsA, settingsB);
+            e.Graphics.DrawLine(settingsPen, settingsC, settingsD);
+            e.Graphics.DrawLine(settingsPen, settingsA, settingsC);
+            e.Graphics.DrawLine(settingsPen, settingsB, settingsD);
 
-            printPoint = new Point(x150Point.Left + 10, x150Point.Top + 10);
+            printPoint = new Point(settingsBox.Left + 10, settingsBox.Top + 10);
             // Only 24 and 12 are printed. Any other test voltage leaves this line blank.
             if (unit_testvolt == 24)
             {
@@ -466,14 +460,14 @@ namespace BCReport {
                 e.Graphics.DrawString("Test Volts: 12V", printFont_Med, Brushes.Black, printPoint);
             }
 
-            printPoint = new Point(x150Point.Left + 10, x150Point.Top + 10 + (printFont_Med.Height + 5));
+            printPoint = new Point(settingsBox.Left + 10, settingsBox.Top + 10 + (printFont_Med.Height + 5));
             str = Convert_unit_testamps_toString();
             str += "A";
             e.Graphics.DrawString("Test Amps: " + str, printFont_Med, Brushes.Black, printPoint);
 
             // Row 3 holds the run time in discharge mode or C1 in capacity mode. The EPV in row 2
             // is drawn afterwards.
-            printPoint = new Point(x150Point.Left + 10, x150Point.Top + 10 + (printFont_Med.Height + 5)*3);
+            printPoint = new Point(settingsBox.Left + 10, settingsBox.Top + 10 + (printFont_Med.Height + 5)*3);
             if (operatorMode == OPERMODE_DISCHARGE)
             {
                 str = string.Empty;
@@ -532,7 +526,7 @@ namespace BCReport {
                 e.Graphics.DrawString(str, printFont_Med, Brushes.Black, printPoint);
             }
 
-            printPoint = new Point(x150Point.Left + 10, x150Point.Top + 10 + (printFont_Med.Height + 5)*2);
+            printPoint = new Point(settingsBox.Left + 10, settingsBox.Top + 10 + (printFont_Med.Height + 5)*2);
             // A zero EPV is replaced in the field with 20 for a 24 V test or 10 for a 12 V test.
             // This also sets the graph's bottom value below and stays set for later prints.
             if (unit_EPV == 0)
@@ -551,10 +545,9 @@ namespace BCReport {
 
             if (operatorMode != OPERMODE_DISCHARGE)
             {
-                printPoint = new Point(x150Point.Left + 10, x150Point.Top + 10 + (printFont_Med.Height + 5) * 4);
-                double tempPassString = C1_percentPassValue / 10;
-                string p_and_f_str = string.Empty;
-                p_and_f_str = "Result:     ";
+                printPoint = new Point(settingsBox.Left + 10, settingsBox.Top + 10 + (printFont_Med.Height + 5) * 4);
+                double passPercent = C1_percentPassValue / 10;
+                string p_and_f_str = "Result:     ";
                 // The pass test compares raw values in the same tenths units, and the threshold is
                 // divided by 10 only for the printed text. With a threshold of 800, a C1 of 800
                 // passes and 799 fails.
@@ -566,87 +559,84 @@ namespace BCReport {
                 {
                     p_and_f_str += "FAILED";
                 }
-                p_and_f_str = p_and_f_str + " C1" + tempPassString.ToString(" 0.") + "%";
+                p_and_f_str = p_and_f_str + " C1" + passPercent.ToString(" 0.") + "%";
                 e.Graphics.DrawString(p_and_f_str, printFont_Med, Brushes.Black, printPoint);
             }
 
-            printPoint = new Point(x150Point.Left + 440, x150Point.Top + 10);
+            printPoint = new Point(settingsBox.Left + 440, settingsBox.Top + 10);
             e.Graphics.DrawString(modelNumber + " S/N: " + str_unit_SN, printFont_Med, Brushes.Black, printPoint);
 
 
-            marginBounds = e.MarginBounds;
-            var x275Rectangle = new Rectangle(  marginBounds.Left,
+            var graphBox = new Rectangle(  marginBounds.Left,
                                                 marginBounds.Top + 275,
                                                 marginBounds.Width,
                                                 350                   // big enough for all description items
                                               );
-            Point x275PointA = new Point(x275Rectangle.Left, x275Rectangle.Top);
-            Point x275PointB = new Point(x275Rectangle.Right, x275Rectangle.Top);
-            Point x275PointC = new Point(x275Rectangle.Left, x275Rectangle.Bottom);
-            Point x275PointD = new Point(x275Rectangle.Right, x275Rectangle.Bottom);
-            Pen pen150 = new Pen(System.Drawing.Color.Black, 1);
-            e.Graphics.DrawLine(pen150, x275PointA, x275PointB);
-            e.Graphics.DrawLine(pen150, x275PointC, x275PointD);
-            e.Graphics.DrawLine(pen150, x275PointA, x275PointC);
-            e.Graphics.DrawLine(pen150, x275PointB, x275PointD);
+            Point graphA = new Point(graphBox.Left, graphBox.Top);
+            Point graphB = new Point(graphBox.Right, graphBox.Top);
+            Point graphC = new Point(graphBox.Left, graphBox.Bottom);
+            Point graphD = new Point(graphBox.Right, graphBox.Bottom);
+            Pen graphPen = new Pen(System.Drawing.Color.Black, 1);
+            e.Graphics.DrawLine(graphPen, graphA, graphB);
+            e.Graphics.DrawLine(graphPen, graphC, graphD);
+            e.Graphics.DrawLine(graphPen, graphA, graphC);
+            e.Graphics.DrawLine(graphPen, graphB, graphD);
 
 
-            printPoint = new Point(x275Rectangle.Left + 10, x275Rectangle.Top + 10);
+            printPoint = new Point(graphBox.Left + 10, graphBox.Top + 10);
             e.Graphics.DrawString("Battery Voltage Discharge Data:", printFont_Med, Brushes.Black, printPoint);
 
 
-            // The plot's bottom line is 300 below the box top and its left edge 55 in. xscalemax
-            // is the height of the vertical axis (260), and yscalemax is the length of the
-            // horizontal axis (575).
-            int yzeropoint = x275Rectangle.Top + 300;
-            int xzeropoint = x275Rectangle.Left + 55;
-            int yscalemax = 575;
-            int xscalemax = 260;                        // long top of slash
+            // The plot's bottom line is 300 below the box top and its left edge 55 in.
+            int yzeropoint = graphBox.Top + 300;
+            int xzeropoint = graphBox.Left + 55;
+            int xAxisLength = 575;
+            int yAxisLength = 260;                        // long top of slash
             int yscalemin = 5;
 
             // Samples are raw counts, and multiplying by picADvoltsPerCount turns them into volts.
             yscalerFs = picADvoltsPerCount;
 
             double yMin = 0;        // usual starting # for discharger
-            double temp137 = 0;     // volts per division
+            double voltsPerDiv = 0;
 
             int count = voltageRecordsRetrieved;
-            volt_topnum = valmin = ffvalmax = dd = 0;
+            volt_topnum = valmin = ffvalmax = maxVolts = 0;
 
-            // dd ends as the highest sample voltage, or stays 0 when there are no samples.
-            for (voltral = 0; voltral < count; voltral++) {
-                getval = voltageDataPoints[voltral];
+            // maxVolts ends as the highest sample voltage, or stays 0 when there are no samples.
+            for (sampleIndex = 0; sampleIndex < count; sampleIndex++) {
+                getval = voltageDataPoints[sampleIndex];
                 getval = getval * yscalerFs;
-                if (dd < getval)
+                if (maxVolts < getval)
                 {
-                    dd = getval;
+                    maxVolts = getval;
                 }
             }
 
             double yfactor = 0.1;
                  // With no samples, the scale is built from the nominal test voltage instead.
                  if (count == 0) {
-                     dd = unit_testvolt;
+                     maxVolts = unit_testvolt;
                      yMin = Math.Truncate(unit_EPV);
                  }
                 // Finds the smallest step per division, in 0.1 V increments above the truncated
                 // even split, whose top label exceeds the peak. Example: peak 27.3 V, EPV 20 and
                 // ivolt_range 4 give 7.3/4 = 1.825, truncated to 1. Steps 1.1 through 1.8 give
-                // tops up to 27.2, and 1.9 gives 27.6, so the loop ends with temp137 = 1.9 and
+                // tops up to 27.2, and 1.9 gives 27.6, so the loop ends with voltsPerDiv = 1.9 and
                 // volt_topnum = 27.6.
                 do {
-                    volt_topnum = dd;
+                    volt_topnum = maxVolts;
                     yMin = Math.Truncate(unit_EPV);
 
                         getval = (volt_topnum - yMin) / ivolt_range;
-                        temp137 = Math.Truncate(getval) + yfactor;
-                        volt_topnum = (temp137*ivolt_range) + yMin;
+                        voltsPerDiv = Math.Truncate(getval) + yfactor;
+                        volt_topnum = (voltsPerDiv*ivolt_range) + yMin;
 
                         // valmin, the bottom label, is always the truncated EPV, so an EPV of 20.5
                         // gives 20.
                         valmin = Math.Truncate(unit_EPV);
                         ffvalmax = 1;
-                        if (volt_topnum > dd)
+                        if (volt_topnum > maxVolts)
                         {
                             break;
                         }
@@ -662,17 +652,17 @@ namespace BCReport {
 
             double cxzeropoint = 20;
             // cDiv = 570/1.5 = 380 pixels, which is where the 100% tick lands (20 steps of 19
-            // pixels). foo = 380 × 15/3600 ≈ 1.583 pixels per sample, so 240 samples reach the
+            // pixels). pixelsPerSample = 380 × 15/3600 ≈ 1.583 pixels per sample, so 240 samples reach the
             // 100% tick.
-            double cDiv =  (yscalemax-yscalemin)/1.5;
+            double cDiv =  (xAxisLength-yscalemin)/1.5;
             double dxDiv = 15.0 / 3600.0;
-            double foo = dxDiv * cDiv;
+            double pixelsPerSample = dxDiv * cDiv;
 
             // The vertical axis is drawn 2 pixels left of xzeropoint, from 260 above the bottom
             // line down to it. The horizontal axis runs 575 to the right.
-            Point pxzeropoint = new Point(xzeropoint - 2, yzeropoint - xscalemax);
+            Point pxzeropoint = new Point(xzeropoint - 2, yzeropoint - yAxisLength);
             Point pyzeropoint = new Point(xzeropoint - 2, yzeropoint);
-            Point pzzeropoint = new Point(xzeropoint - 2 + yscalemax, yzeropoint);
+            Point pzzeropoint = new Point(xzeropoint - 2 + xAxisLength, yzeropoint);
 
             Pen pzeropoint = new Pen(System.Drawing.Color.Black, 2);             // axis lines are classy!
             Pen pzeropoint2 = new Pen(System.Drawing.Color.Black, 2);        // axis lines are classy!
@@ -694,29 +684,27 @@ namespace BCReport {
             Point pnewt1 = new Point(0, 0);             // left top digits axis plot
             Point q = new Point(0, 0);
             
-            int yzeropoint_loc = 0;
 
-            int y_y_val_voltLVled = 0;
-            int y_y_val_tampLVled = 0;
+            int topLabelY = 0;
+            int bottomLabelY = 0;
             int yoffset = 5;                        // midpoint of axis line from overlap lines
             int yzero = 5;
-            yzeropoint_loc = nDiv;
 
             getval = cxzeropoint;
             // Ticks are spaced evenly: the first sits 20 minus yscalemin, or 15 pixels, above the
             // bottom line and the last 255 above it, so the spacing is 240/(nDiv - 1).
-            yscaler = (xscalemax - getval) / (yzeropoint_loc - 1);
+            yscaler = (yAxisLength - getval) / (nDiv - 1);
             yMin = valmin;
             pnew1.X = xzeropoint - yoffset;
             pnew2.X = xzeropoint;                           // Center of line gets half of left margin separated
             pnew2.X -= 1;
             pnewt0.X = xzeropoint - 52;
             pnewt1.X = pnew2.X;
-            pnew2_5.X = xzeropoint + yscalemax;
-            // Each pass draws a short tick, a grey grid line across the plot and the label temp137
+            pnew2_5.X = xzeropoint + xAxisLength;
+            // Each pass draws a short tick, a grey grid line across the plot and the label voltsPerDiv
             // * jj + valmin. With the example above, the labels read 20.00, 21.90, 23.80 and so
             // on.
-            for (int jj = 0; jj < yzeropoint_loc; jj++)
+            for (int jj = 0; jj < nDiv; jj++)
             {
                 // Y axis plot 
                 pnew1.Y = yzeropoint - (int)getval + yscalemin;
@@ -728,28 +716,27 @@ namespace BCReport {
                 e.Graphics.DrawLine(axes, pnew1, pnew2);
                 e.Graphics.DrawLine(grid, pnewt1, pnew2_5);
 
-                e.Graphics.DrawString(String.Format("{0:00.00}", temp137 * jj + valmin), printFont_Med_3_chars, Brushes.Black, (PointF)pnewt0);
+                e.Graphics.DrawString(String.Format("{0:00.00}", voltsPerDiv * jj + valmin), printFont_Med_3_chars, Brushes.Black, pnewt0);
                 // yMin starts at the truncated EPV and grows by 1 each pass, so this matches only
                 // on the first pass and records the bottom label's Y. The line below leaves the
                 // top label's Y after the loop.
                 if (yMin == Math.Truncate(unit_EPV))
                 {
-                    y_y_val_tampLVled = pnewt0.Y;
+                    bottomLabelY = pnewt0.Y;
                 }
-                y_y_val_voltLVled = pnewt0.Y;
+                topLabelY = pnewt0.Y;
                 yMin += ffvalmax;
                 getval = getval + yscaler;
             }
 
-            Point pnewtscaler = new Point(0, 0);
-            pnewtscaler = pnewt0;
+            Point pnewtscaler = pnewt0;
             pnewtscaler.Y -= 10;
             pnewtscaler.X += 6;
             // The volts-per-division note is placed just above and to the right of the top label.
-            e.Graphics.DrawString(String.Format("{0:0.00}V/div", temp137), printFont_MostSm, Brushes.Black, (PointF)pnewtscaler);
+            e.Graphics.DrawString(String.Format("{0:0.00}V/div", voltsPerDiv), printFont_MostSm, Brushes.Black, pnewtscaler);
 
             // The X axis has 30 steps of 5% each, from 5% to 150%, with each step 19 pixels wide.
-            yscaler = (yscalemax - yscalemin) / 30.0;
+            yscaler = (xAxisLength - yscalemin) / 30.0;
             getval = 0;                                     // offset for X-Axis line
 
 
@@ -759,24 +746,24 @@ namespace BCReport {
             pnewt0.X = xzeropoint;
 
             pnewt1.Y = yzeropoint - 1;               // end one pixel above y zero point line
-            pnew2_5.Y = yzeropoint - xscalemax;
+            pnew2_5.Y = yzeropoint - yAxisLength;
 
             // Only discharge mode gets an "Hours:" caption. Capacity ticks carry percent labels
             // instead.
             if (operatorMode == OPERMODE_DISCHARGE)
             {
-                e.Graphics.DrawString("Hours:", printFont_Med_3_chars, Brushes.Black, (PointF)pnewt0);
+                e.Graphics.DrawString("Hours:", printFont_Med_3_chars, Brushes.Black, pnewt0);
             }
 
 
-            double ffz = 5;
+            double percent = 5;
 
             string dschrgTime_hrs_str = string.Empty;
 
             // The returned text is a list of tick labels separated by "|", consumed in order
             // below.
             dschrgTime_hrs_str = misc.CreateExtendedDischargeTimePercentTicks(dataloggerMultiplier, extendedDischargeVerString);
-            for (; ffz <= 150; ffz += 5)
+            for (; percent <= 150; percent += 5)
             {
                 getval += yscaler;
 
@@ -784,41 +771,39 @@ namespace BCReport {
                 pnew1.X = xzeropoint + ((int)(getval)) - 2;
                 pnew2.Y = yzeropoint + yzero;
                 pnew2.X = xzeropoint + ((int)(getval)) - 2;
-                pnewt0.X = pnew2.X - DDRREC_FLAGS_TIMELIMITEXCEEDED;
+                pnewt0.X = pnew2.X - 5;
                 pnewt1.X = pnew1.X;
                 pnew2_5.X = pnew1.X;
 
                 // Labelled ticks sit at 25, 50, 75, 100, 125 and 150 percent, plus 80 or 85 in
                 // capacity mode when the matching unit flag is set.
-                if ((ffz == 25) || (ffz == 50) || (ffz == 75) ||
-                    ((ffz == 80) && (operatorMode != OPERMODE_DISCHARGE) && unit_C1_80percent) ||
-                    ((ffz == 85) && (operatorMode != OPERMODE_DISCHARGE) && unit_C1_85percent) ||
-                     (ffz == 100) || (ffz == 125) || (ffz == 150))
+                if ((percent == 25) || (percent == 50) || (percent == 75) ||
+                    ((percent == 80) && (operatorMode != OPERMODE_DISCHARGE) && unit_C1_80percent) ||
+                    ((percent == 85) && (operatorMode != OPERMODE_DISCHARGE) && unit_C1_85percent) ||
+                     (percent == 100) || (percent == 125) || (percent == 150))
                 {
                     e.Graphics.DrawLine(axes, pnew1, pnew2);
                     e.Graphics.DrawLine(grid, pnewt1, pnew2_5);
                     if (operatorMode != OPERMODE_DISCHARGE)
                     {
                         q = pnewt0;
-                        if (ffz == 80) {
+                        if (percent == 80) {
                             // The 80% label is nudged 4 pixels right.
                             q.X += 4;
                         }
-                        e.Graphics.DrawString(String.Format("{0:0}", ffz) + "%", printFont_Sm, Brushes.Black, (PointF)q);
+                        e.Graphics.DrawString(String.Format("{0:0}", percent) + "%", printFont_Sm, Brushes.Black, q);
                     }
                     else
                     {
-                        #region OPERMODE_DISCHARGE_ONERUNRUN
                         // Each labelled tick takes the next piece of the list. In discharge mode
                         // the pieces therefore supply labels for 25, 50, 75, 100, 125 and 150 in
                         // that order, and at 150 any "h" is removed.
                         misc.ExtractNextArg(ref dschrgTime_hrs_str, ref str, "|");
-                        if (ffz == 150)
+                        if (percent == 150)
                         {
                             str = str.Replace("h", String.Empty);
                         }
-                        e.Graphics.DrawString(str, printFont_Med_3_chars, Brushes.Black, (PointF)pnewt0);
-                        #endregion
+                        e.Graphics.DrawString(str, printFont_Med_3_chars, Brushes.Black, pnewt0);
                     }
                 }
             }
@@ -827,65 +812,61 @@ namespace BCReport {
             // Pixels per volt is the distance between the bottom and top label positions divided
             // by the volt span between them. Labels 240 pixels apart with a 7.6 V span give about
             // 31.6 pixels per volt.
-            double yPixelsPerVolt = (y_y_val_tampLVled - y_y_val_voltLVled) / (volt_topnum - Math.Truncate(unit_EPV));
+            double yPixelsPerVolt = (bottomLabelY - topLabelY) / (volt_topnum - Math.Truncate(unit_EPV));
             double xPlot = xzeropoint;
 
             int voltCount;
             for (voltCount = 0; voltCount < count; voltCount++) {
-                // Each sample sits foo pixels right of the previous one, starting one pixel left
+                // Each sample sits pixelsPerSample pixels right of the previous one, starting one pixel left
                 // of xzeropoint.
                 v_ptrdata_plot[voltCount].X = (int)xPlot - 1;
-                xPlot += foo;
+                xPlot += pixelsPerSample;
 
                 getval = voltageDataPoints[voltCount];
                 getval *= yscalerFs;                            // yscalerFs = volts/count
                 getval -= valmin;
                 getval *= yPixelsPerVolt;
-                int yplot_int;
                 // The sample's height above valmin, in pixels, is measured up from the bottom
                 // label's Y. Adding yoffset moves the point down 5 pixels, since labels sit 6
                 // pixels above their ticks.
-                yplot_int = y_y_val_tampLVled - (int)getval;
-                v_ptrdata_plot[voltCount].Y = yplot_int + yoffset;
+                v_ptrdata_plot[voltCount].Y = bottomLabelY - (int)getval + yoffset;
             }
 
-            Point maxVoltsLabel = new Point(0, 0);
             // The peak voltage is written just above the first sample's point, and only when more
             // than 3 samples exist.
-            maxVoltsLabel = v_ptrdata_plot[0];
+            Point maxVoltsLabel = v_ptrdata_plot[0];
             maxVoltsLabel.Y -= 4;
             if (voltageRecordsRetrieved > 3) {
-                e.Graphics.DrawString(String.Format("{0:0.00}", dd), printFont_MostSm, Brushes.Black, maxVoltsLabel);
+                e.Graphics.DrawString(String.Format("{0:0.00}", maxVolts), printFont_MostSm, Brushes.Black, maxVoltsLabel);
             }
 
             // Consecutive samples are joined by straight lines, so fewer than two samples draw no
             // trace.
             for (voltCount = 0; voltCount < count - 1; voltCount++) {
-                e.Graphics.DrawLine(pen150, v_ptrdata_plot[voltCount], v_ptrdata_plot[voltCount+1]);
+                e.Graphics.DrawLine(graphPen, v_ptrdata_plot[voltCount], v_ptrdata_plot[voltCount+1]);
             }
 
-            marginBounds = e.MarginBounds;
-            var x625Point = new Rectangle(marginBounds.Left,
+            var commentsBox = new Rectangle(marginBounds.Left,
                                          marginBounds.Top + 625,
                                          marginBounds.Width,
                                          275                   // big enough for all description items
                                        );
-            Point x625PointA = new Point(x625Point.Left, x625Point.Top);
-            Point x625PointB = new Point(x625Point.Right, x625Point.Top);
-            Point x625PointC = new Point(x625Point.Left, x625Point.Bottom);
-            Point x625PointD = new Point(x625Point.Right, x625Point.Bottom);
-            Pen x625Pen335 = new Pen(System.Drawing.Color.Black, 1);
-            e.Graphics.DrawLine(x625Pen335, x625PointA, x625PointB);
-            e.Graphics.DrawLine(x625Pen335, x625PointC, x625PointD);
-            e.Graphics.DrawLine(x625Pen335, x625PointA, x625PointC);
-            e.Graphics.DrawLine(x625Pen335, x625PointB, x625PointD);
+            Point commentsA = new Point(commentsBox.Left, commentsBox.Top);
+            Point commentsB = new Point(commentsBox.Right, commentsBox.Top);
+            Point commentsC = new Point(commentsBox.Left, commentsBox.Bottom);
+            Point commentsD = new Point(commentsBox.Right, commentsBox.Bottom);
+            Pen commentsPen = new Pen(System.Drawing.Color.Black, 1);
+            e.Graphics.DrawLine(commentsPen, commentsA, commentsB);
+            e.Graphics.DrawLine(commentsPen, commentsC, commentsD);
+            e.Graphics.DrawLine(commentsPen, commentsA, commentsC);
+            e.Graphics.DrawLine(commentsPen, commentsB, commentsD);
 
 
-            printPoint = new Point(x625Point.Left + 10, x625Point.Top + 10);
+            printPoint = new Point(commentsBox.Left + 10, commentsBox.Top + 10);
             e.Graphics.DrawString("Comments:", printFont_Med, Brushes.Black, printPoint);
 
             foreach (IDisposable drawingTool in new IDisposable[] { printFont_Med, printFont_Med2, printFont_Sm, printFont_Med_3_chars,
-                printFont_LrgTitle, printFont_MostSm, pen1, pen2, x50Pen, x150Pen, pen150, pzeropoint, pzeropoint2, axes, grid, x625Pen335 })
+                printFont_LrgTitle, printFont_MostSm, pen1, pen2, detailsPen, settingsPen, graphPen, pzeropoint, pzeropoint2, axes, grid, commentsPen })
                 drawingTool.Dispose();
         }
 

@@ -62,7 +62,6 @@ namespace BCReport
        221, 221, 221, 221, 220, 220, 220, 219, 219, 219, 218, 218, 218, 217, 217, 217, 216, 216, 216, 215, 215, 214, 214,   
        213, 213, 212, 212, 211, 211, 210, 209, 209, 208, 207, 206, 205, 204, 203, 202, 201, 200, -1, -1, -1, -1, -1 };
         const int NUMBER_OF_RECORDS_TO_DOWNLOAD = 93;
-        const int DDRREC_FLAGS_TIMELIMITEXCEEDED = 5;
         const int DDR_MAX_RECORDS_SAFETY = 1690;
         const int STRDATALIMIT = 23;                    // 360 records at 16 per "D" reply
         static string discoveryReplyStrBC6000 = sCDorvorixBC6000ModelName + " V";
