@@ -489,7 +489,7 @@ namespace BCReport
 
             while (xnbrbytes-- != 0)
             {
-                xints[c] = (byte)AscHexToByte(xrecstr, xasciiStartIndex);
+                xints[c] = AscHexToByte(xrecstr, xasciiStartIndex);
                 xasciiStartIndex += 2;
                 c++;
             }
@@ -541,9 +541,9 @@ namespace BCReport
             return ((((x & 0xF0) >> 4) * 10) + (x & 0x0F));
         }
 
-        public int ExtendedDischargeMultiplierToSeconds(int xX, string xextendedDischargeVerString)
+        public int ExtendedDischargeMultiplierToSeconds(int xmultiplier, string xextendedDischargeVerString)
         {
-            switch (xX)
+            switch (xmultiplier)
             {
                 case 1:
                     return 15;
@@ -566,7 +566,7 @@ namespace BCReport
                 default:
                     if (xextendedDischargeVerString.Length == 0)
                         return 1;
-                    return xX * 15;
+                    return xmultiplier * 15;
             }
         }
 
@@ -639,7 +639,7 @@ namespace BCReport
 
         public double UnitDataLogTickSecondsFromMultiplier(int xmultiplier)
         {
-            return (double)xmultiplier * 15.0; // seconds per multiplier tick.
+            return xmultiplier * 15.0; // seconds per multiplier tick.
             
         }
 
@@ -653,7 +653,7 @@ namespace BCReport
 
 
 
-        public int GetSystemCenturyString()
+        public int GetSystemCentury()
         {
             int year = System.DateTime.Now.Year;
             return year / 100;
@@ -661,7 +661,7 @@ namespace BCReport
 
         public string Convert_yearmonthdateStringToDateTime(string xsyear, string xsmonth, string xsdate)
         {
-            int centuryInt = GetSystemCenturyString();
+            int centuryInt = GetSystemCentury();
 
             int yearInt = Convert.ToInt32(xsyear) + (centuryInt * 100); // century not included in data
 

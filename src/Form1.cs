@@ -139,7 +139,7 @@ namespace BCReport
                     f0 = 0;	//reset timer
                     if (xupdateProgBar)
                     {
-                        int data_percentage = (int)(((double)serialRxstring.Length / (double)ddrDataTotalEEPROMbytes) * 50);
+                        int data_percentage = (int)(((double)serialRxstring.Length / ddrDataTotalEEPROMbytes) * 50);
                         if (data_percentage > 100)
                             data_percentage = 100;
                         UpdateProgress1(data_percentage);
@@ -764,7 +764,7 @@ namespace BCReport
             misc.Convert_BCD_YYMMDDWWHHMMSS_to_date_time_strings(timestampstr, ref DD, ref HH, true);
             ddr_end_time = DD + " " + HH;
 
-            int century = misc.GetSystemCenturyString();
+            int century = misc.GetSystemCentury();
 
             //ddr_raw_time: 140919151040
             ddrcsvFileName = ddr_raw_time.Substring(0, 14);

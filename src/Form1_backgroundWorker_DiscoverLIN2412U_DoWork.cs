@@ -15,7 +15,7 @@ namespace BCReport
             int commport_index = 0, selectedComportIndex = 0;
             string currPortCandidate = string.Empty;
             int discoverAttempts, maxDiscoverAttempts = 3, progress = 0;
-            int analyzerCheckDelay = 0, marker = 0, marker2 = 0, i = 0, rxcount = 0;
+            int analyzerCheckDelay = 0, recordCount = 0, repliesLeft = 0, i = 0, rxcount = 0;
 
             bool alreadySwitched = false, isBCmodelWandC = false;
 
@@ -317,9 +317,9 @@ namespace BCReport
                                     misc.ExtractNextArg(ref versionString, ref extstring, " ");
                                     misc.ExtractNextArg(ref versionString, ref versionString, "-");
                                     versionString = versionString.Replace("V", "");
-                                    double ddd = Convert.ToDouble(versionString, CultureInfo.InvariantCulture);
+                                    double version = Convert.ToDouble(versionString, CultureInfo.InvariantCulture);
 
-                                    if (ddd >= 1.19)
+                                    if (version >= 1.19)
                                     {
                                         misc.ExtractNextArg(ref argstring, ref extstring);
                                         extraOptions1 = (byte)extstring[0];
@@ -761,27 +761,27 @@ namespace BCReport
                         {
                             misc.RemoveAll_CRLFBELL(ref serialRxstring);
                             sgetNumberDataLogRecs = serialRxstring;
-                            if (!int.TryParse(sgetNumberDataLogRecs, out marker))
+                            if (!int.TryParse(sgetNumberDataLogRecs, out recordCount))
                             {
                                 Updatelabel1("Data error 3190");
                                 startGetNumberDataLogRecsResult = -1;
                                 stateMachine000 = 10900;
                                 break;
                             }
-                            if(marker > 360)
+                            if(recordCount > 360)
                             {
                                 Updatelabel1("Too many records 3194");
                                 startGetNumberDataLogRecsResult = -1;
                                 stateMachine000 = 10900;
                                 break;
                             }
-                            sunit_voltDataRecCount = marker.ToString();
-                            marker2 = marker / 16;
-                            if (marker % 16 != 0)
+                            sunit_voltDataRecCount = recordCount.ToString();
+                            repliesLeft = recordCount / 16;
+                            if (recordCount % 16 != 0)
                             {
-                                marker2++;
+                                repliesLeft++;
                             }
-                            i = marker2;
+                            i = repliesLeft;
                             rxcount = 0;
                             strdataIndx1 = 0;
                             stateMachine000 = 10100;
@@ -794,16 +794,16 @@ namespace BCReport
                         }
                         break;
                     case 10100:
-                        if (marker2 == 0)
+                        if (repliesLeft == 0)
                         {
                             stateMachine000 = 10500;
                             progress = 100;
                             UpdateProgress1(progress);
 
-                            marker2 = 0;
+                            repliesLeft = 0;
                             break;
                         }
-                        marker2--;
+                        repliesLeft--;
                         try
                         {
                             InitSerialRx(false);
@@ -850,7 +850,7 @@ namespace BCReport
                         break;
                     case 10500:
                         StreamWriter sw = new StreamWriter(dataFileFolder + sunit_datafilename);
-                        if(modelNumber == "BC-6000")
+                        if(modelNumber == sCDorvorixBC6000ModelName)
                         {
                             if (str_rectype == "00")    //old file type conversion
                             {
@@ -863,18 +863,18 @@ namespace BCReport
                                     sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                             }
                         }
-                        if (modelNumber == "BC-7000")
+                        if (modelNumber == sCDorvorixBC7000ModelName)
                         {
                             sgiantDataRecord = sCDorvorixBC7000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
                                 sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                         }
-                        if (modelNumber == "BC-8000") 
+                        if (modelNumber == sCDorvorixBC8000ModelName) 
                         {
                             sgiantDataRecord = sCDorvorixBC8000FileTypeB + "|" + sbatterySN + "\r\n\u0007" +
                                 sunit_data_record + "\r\n\u0007" + sunit_voltDataRecCount + "\r\n\u0007";
                         }
 
-                        voltageRecordsRetrieved = Convert_strdataArrayTovoltageDataPoints(marker);
+                        voltageRecordsRetrieved = Convert_strdataArrayTovoltageDataPoints(recordCount);
 
                         sgiantDataRecord += "e001," + sgextendedDischargeParams + "\r\n\u0007";
                         sgiantDataRecord += "bcr001," + sunit_modelAndVersion + "\r\n\u0007";
@@ -1013,9 +1013,9 @@ namespace BCReport
                         InitSerialRx(false);
                         ddrLogRecIndex++;
                         ddrDataTotalEEPROMbytes = (ddrLogRecIndex * ddrRecSize);
-                        if (ddrDataTotalEEPROMbytes > (1690 * ddrRecSize))
+                        if (ddrDataTotalEEPROMbytes > (DDR_MAX_RECORDS_SAFETY * ddrRecSize))
                         {
-                            ddrDataTotalEEPROMbytes = (1690 * ddrRecSize);
+                            ddrDataTotalEEPROMbytes = (DDR_MAX_RECORDS_SAFETY * ddrRecSize);
                         }
                         ddrDataTotalEEPROMbytes = (((ddrDataTotalEEPROMbytes / 256) + 1) * 256);
                         ddrDataBytesPerBlock = 64;
@@ -1029,7 +1029,7 @@ namespace BCReport
                         break;
                     case 12230:
                         WaitFor_serialLengthNotChangingTrig(100, true);
-                        UpdatelistBox2("Rx Length" + Convert.ToInt32(serialRxstring.Length));
+                        UpdatelistBox2("Rx Length" + serialRxstring.Length);
                         ddr_raw_data = serialRxstring;
                         serialRxstring = string.Empty;
                         stateMachine000 = 12240;
