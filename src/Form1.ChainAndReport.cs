@@ -660,28 +660,28 @@ namespace BCReport {
 
             // The vertical axis is drawn 2 pixels left of xzeropoint, from 260 above the bottom
             // line down to it. The horizontal axis runs 575 to the right.
-            Point pxzeropoint = new Point(xzeropoint - 2, yzeropoint - yAxisLength);
-            Point pyzeropoint = new Point(xzeropoint - 2, yzeropoint);
-            Point pzzeropoint = new Point(xzeropoint - 2 + xAxisLength, yzeropoint);
+            Point yAxisTop = new Point(xzeropoint - 2, yzeropoint - yAxisLength);
+            Point axesCorner = new Point(xzeropoint - 2, yzeropoint);
+            Point xAxisEnd = new Point(xzeropoint - 2 + xAxisLength, yzeropoint);
 
-            Pen pzeropoint = new Pen(System.Drawing.Color.Black, 2);             // axis lines are classy!
-            Pen pzeropoint2 = new Pen(System.Drawing.Color.Black, 2);        // axis lines are classy!
+            Pen yAxisPen = new Pen(System.Drawing.Color.Black, 2);             // axis lines are classy!
+            Pen xAxisPen = new Pen(System.Drawing.Color.Black, 2);        // axis lines are classy!
 
             // The one-pixel extension lets the two 2-pixel lines meet at the corner. The point is
             // restored before the horizontal axis uses it.
-            pyzeropoint.Y += 1;                     //special case code to make slash look classy
-            e.Graphics.DrawLine(pzeropoint, pxzeropoint, pyzeropoint);
-            pyzeropoint.Y -= 1;
+            axesCorner.Y += 1;                     //special case code to make slash look classy
+            e.Graphics.DrawLine(yAxisPen, yAxisTop, axesCorner);
+            axesCorner.Y -= 1;
 
-            e.Graphics.DrawLine(pzeropoint2, pyzeropoint, pzzeropoint);
+            e.Graphics.DrawLine(xAxisPen, axesCorner, xAxisEnd);
 
             Pen axes = new Pen(System.Drawing.Color.Black, 1);
             Pen grid = new Pen(System.Drawing.Color.DarkGray, 1);
-            Point pnew1 = new Point(0, 0);
-            Point pnew2 = new Point(0, 0);
-            Point pnew2_5 = new Point(0, 0);
-            Point pnewt0 = new Point(0, 0);             // left top digits axis plot
-            Point pnewt1 = new Point(0, 0);             // left top digits axis plot
+            Point tickStart = new Point(0, 0);
+            Point tickEnd = new Point(0, 0);
+            Point gridEnd = new Point(0, 0);
+            Point labelPoint = new Point(0, 0);             // left top digits axis plot
+            Point gridStart = new Point(0, 0);             // left top digits axis plot
             Point q = new Point(0, 0);
             
 
@@ -695,64 +695,64 @@ namespace BCReport {
             // bottom line and the last 255 above it, so the spacing is 240/(nDiv - 1).
             yscaler = (yAxisLength - getval) / (nDiv - 1);
             yMin = valmin;
-            pnew1.X = xzeropoint - yoffset;
-            pnew2.X = xzeropoint;                           // Center of line gets half of left margin separated
-            pnew2.X -= 1;
-            pnewt0.X = xzeropoint - 52;
-            pnewt1.X = pnew2.X;
-            pnew2_5.X = xzeropoint + xAxisLength;
+            tickStart.X = xzeropoint - yoffset;
+            tickEnd.X = xzeropoint;                           // Center of line gets half of left margin separated
+            tickEnd.X -= 1;
+            labelPoint.X = xzeropoint - 52;
+            gridStart.X = tickEnd.X;
+            gridEnd.X = xzeropoint + xAxisLength;
             // Each pass draws a short tick, a grey grid line across the plot and the label voltsPerDiv
             // * jj + valmin. With the example above, the labels read 20.00, 21.90, 23.80 and so
             // on.
             for (int jj = 0; jj < nDiv; jj++)
             {
                 // Y axis plot 
-                pnew1.Y = yzeropoint - (int)getval + yscalemin;
-                pnew2.Y = pnew1.Y;
-                pnewt0.Y = pnew1.Y - 6;
-                pnewt1.Y = pnew1.Y;
-                pnew2_5.Y = pnew1.Y;
+                tickStart.Y = yzeropoint - (int)getval + yscalemin;
+                tickEnd.Y = tickStart.Y;
+                labelPoint.Y = tickStart.Y - 6;
+                gridStart.Y = tickStart.Y;
+                gridEnd.Y = tickStart.Y;
 
-                e.Graphics.DrawLine(axes, pnew1, pnew2);
-                e.Graphics.DrawLine(grid, pnewt1, pnew2_5);
+                e.Graphics.DrawLine(axes, tickStart, tickEnd);
+                e.Graphics.DrawLine(grid, gridStart, gridEnd);
 
-                e.Graphics.DrawString(String.Format("{0:00.00}", voltsPerDiv * jj + valmin), printFont_Med_3_chars, Brushes.Black, pnewt0);
+                e.Graphics.DrawString(String.Format("{0:00.00}", voltsPerDiv * jj + valmin), printFont_Med_3_chars, Brushes.Black, labelPoint);
                 // yMin starts at the truncated EPV and grows by 1 each pass, so this matches only
                 // on the first pass and records the bottom label's Y. The line below leaves the
                 // top label's Y after the loop.
                 if (yMin == Math.Truncate(unit_EPV))
                 {
-                    bottomLabelY = pnewt0.Y;
+                    bottomLabelY = labelPoint.Y;
                 }
-                topLabelY = pnewt0.Y;
+                topLabelY = labelPoint.Y;
                 yMin += ffvalmax;
                 getval = getval + yscaler;
             }
 
-            Point pnewtscaler = pnewt0;
-            pnewtscaler.Y -= 10;
-            pnewtscaler.X += 6;
+            Point voltsPerDivPoint = labelPoint;
+            voltsPerDivPoint.Y -= 10;
+            voltsPerDivPoint.X += 6;
             // The volts-per-division note is placed just above and to the right of the top label.
-            e.Graphics.DrawString(String.Format("{0:0.00}V/div", voltsPerDiv), printFont_MostSm, Brushes.Black, pnewtscaler);
+            e.Graphics.DrawString(String.Format("{0:0.00}V/div", voltsPerDiv), printFont_MostSm, Brushes.Black, voltsPerDivPoint);
 
             // The X axis has 30 steps of 5% each, from 5% to 150%, with each step 19 pixels wide.
             yscaler = (xAxisLength - yscalemin) / 30.0;
             getval = 0;                                     // offset for X-Axis line
 
 
-            pnew1.X = xzeropoint;                            
-            pnew2.X = xzeropoint;
-            pnewt0.Y = yzeropoint + 10;
-            pnewt0.X = xzeropoint;
+            tickStart.X = xzeropoint;                            
+            tickEnd.X = xzeropoint;
+            labelPoint.Y = yzeropoint + 10;
+            labelPoint.X = xzeropoint;
 
-            pnewt1.Y = yzeropoint - 1;               // end one pixel above y zero point line
-            pnew2_5.Y = yzeropoint - yAxisLength;
+            gridStart.Y = yzeropoint - 1;               // end one pixel above y zero point line
+            gridEnd.Y = yzeropoint - yAxisLength;
 
             // Only discharge mode gets an "Hours:" caption. Capacity ticks carry percent labels
             // instead.
             if (operatorMode == OPERMODE_DISCHARGE)
             {
-                e.Graphics.DrawString("Hours:", printFont_Med_3_chars, Brushes.Black, pnewt0);
+                e.Graphics.DrawString("Hours:", printFont_Med_3_chars, Brushes.Black, labelPoint);
             }
 
 
@@ -767,13 +767,13 @@ namespace BCReport {
             {
                 getval += yscaler;
 
-                pnew1.Y = yzeropoint;
-                pnew1.X = xzeropoint + ((int)(getval)) - 2;
-                pnew2.Y = yzeropoint + yzero;
-                pnew2.X = xzeropoint + ((int)(getval)) - 2;
-                pnewt0.X = pnew2.X - 5;
-                pnewt1.X = pnew1.X;
-                pnew2_5.X = pnew1.X;
+                tickStart.Y = yzeropoint;
+                tickStart.X = xzeropoint + ((int)(getval)) - 2;
+                tickEnd.Y = yzeropoint + yzero;
+                tickEnd.X = xzeropoint + ((int)(getval)) - 2;
+                labelPoint.X = tickEnd.X - 5;
+                gridStart.X = tickStart.X;
+                gridEnd.X = tickStart.X;
 
                 // Labelled ticks sit at 25, 50, 75, 100, 125 and 150 percent, plus 80 or 85 in
                 // capacity mode when the matching unit flag is set.
@@ -782,11 +782,11 @@ namespace BCReport {
                     ((percent == 85) && (operatorMode != OPERMODE_DISCHARGE) && unit_C1_85percent) ||
                      (percent == 100) || (percent == 125) || (percent == 150))
                 {
-                    e.Graphics.DrawLine(axes, pnew1, pnew2);
-                    e.Graphics.DrawLine(grid, pnewt1, pnew2_5);
+                    e.Graphics.DrawLine(axes, tickStart, tickEnd);
+                    e.Graphics.DrawLine(grid, gridStart, gridEnd);
                     if (operatorMode != OPERMODE_DISCHARGE)
                     {
-                        q = pnewt0;
+                        q = labelPoint;
                         if (percent == 80) {
                             // The 80% label is nudged 4 pixels right.
                             q.X += 4;
@@ -803,7 +803,7 @@ namespace BCReport {
                         {
                             str = str.Replace("h", String.Empty);
                         }
-                        e.Graphics.DrawString(str, printFont_Med_3_chars, Brushes.Black, pnewt0);
+                        e.Graphics.DrawString(str, printFont_Med_3_chars, Brushes.Black, labelPoint);
                     }
                 }
             }
@@ -866,7 +866,7 @@ namespace BCReport {
             e.Graphics.DrawString("Comments:", printFont_Med, Brushes.Black, printPoint);
 
             foreach (IDisposable drawingTool in new IDisposable[] { printFont_Med, printFont_Med2, printFont_Sm, printFont_Med_3_chars,
-                printFont_LrgTitle, printFont_MostSm, pen1, pen2, detailsPen, settingsPen, graphPen, pzeropoint, pzeropoint2, axes, grid, commentsPen })
+                printFont_LrgTitle, printFont_MostSm, pen1, pen2, detailsPen, settingsPen, graphPen, yAxisPen, xAxisPen, axes, grid, commentsPen })
                 drawingTool.Dispose();
         }
 

@@ -26,7 +26,7 @@ namespace BCReport
         static bool didRunSilabsUtil = false;
         static bool USBdriverAlreadyInstalled = false;
         static string rootFolderName = @"c:\Torrinex\";
-        static string configFileFolder = @"c:\Torrinex\config.txt";
+        static string configFileName = @"c:\Torrinex\config.txt";
         static string altRootFolderForData = @"c:\Torrinex\";
         static string _8000_dataFileFolder = @"BC-8000\";
         static string _8000_DDRdataFileFolder = @"BC-8000\DDR_data";

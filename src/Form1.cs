@@ -427,7 +427,7 @@ namespace BCReport
 
         void WriteConfigFile()
         {
-            File.WriteAllText(configFileFolder, serialPort1.PortName + "\r\n" + sunit_modelAndVersion + "\r\n");
+            File.WriteAllText(configFileName, serialPort1.PortName + "\r\n" + sunit_modelAndVersion + "\r\n");
         }
 
         // The test record, the reply to "r0":
